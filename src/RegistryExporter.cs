@@ -213,12 +213,12 @@ namespace ComponentSpace.RegistryToolkit
 
 			// A handle of zero means the key was never opened, so the finally block does not close
 			// it.
-			uint	hKey = 0;
+			IntPtr	hKey = IntPtr.Zero;
 
 			try
 			{
 				string	name = registryKey.Name;
-				uint	hBaseKey = Win32.GetBaseKey(RegistryHelper.GetBaseKeyName(name));
+				IntPtr	hBaseKey = Win32.GetBaseKey(RegistryHelper.GetBaseKeyName(name));
 				string	subKeyName = RegistryHelper.GetSubKeyName(name);
 
 				try
@@ -260,7 +260,7 @@ namespace ComponentSpace.RegistryToolkit
 			}
 			finally
 			{
-				if(hKey != 0)
+				if(hKey != IntPtr.Zero)
 				{
 					// Close the key.
 					Win32.CloseKey(hKey);

@@ -48,7 +48,7 @@ namespace ComponentSpace.RegistryToolkit
 		/// </summary>
 		internal static RegistryKey CreateKey(string keyName)
 		{
-			RegistryHive	hive = (RegistryHive)Win32.GetBaseKey(GetBaseKeyName(keyName));
+			RegistryHive	hive = (RegistryHive)(int)Win32.GetBaseKey(GetBaseKeyName(keyName));
 
 			using(RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
 			{

@@ -59,11 +59,11 @@ namespace ComponentSpace.RegistryToolkit
 			XmlElement		binaryElement = (XmlElement)xmlElement.SelectSingleNode("binary");
 			XmlTextReader	textReader = new XmlTextReader(new StringReader(binaryElement.OuterXml));
 			// Two hex digits make one byte, so the buffer holds half the text length, and
-			// whitespace in the text makes it too large.
+			// whitespace in the text makes it too large until it is cut to the bytes read.
 			byte[]			bytes = new byte[binaryElement.InnerText.Length / 2];
 
 			textReader.Read();
-			textReader.ReadBinHex(bytes, 0, bytes.Length);
+			Array.Resize(ref bytes, textReader.ReadBinHex(bytes, 0, bytes.Length));
 
 			return bytes;
 		}
@@ -72,7 +72,7 @@ namespace ComponentSpace.RegistryToolkit
 		/// Each value element needs name, type and data children, and only the first of each is
 		/// used.
 		/// </summary>
-		private static void ImportValue(uint hKey, string keyName, XmlElement xmlElement)
+		private static void ImportValue(IntPtr hKey, string keyName, XmlElement xmlElement)
 		{
 			// The value name is mandatory.
 			XmlNodeList	nameNodeList = xmlElement.SelectNodes("name");
@@ -116,7 +116,8 @@ namespace ComponentSpace.RegistryToolkit
 			byte[]			rawValueData = new byte[dataElement.InnerText.Length / 2];
 
 			textReader.Read();
-			textReader.ReadBinHex(rawValueData, 0, rawValueData.Length);
+			// Whitespace in the text makes the buffer too large, so it is cut to the bytes read.
+			Array.Resize(ref rawValueData, textReader.ReadBinHex(rawValueData, 0, rawValueData.Length));
 
 			// Save the value.
 			Win32.SetValueData(hKey, valueName, UInt32.Parse(typeElement.InnerText, NumberStyles.HexNumber), rawValueData);
@@ -149,7 +150,7 @@ namespace ComponentSpace.RegistryToolkit
 			if(valueNodeList.Count > 0)
 			{
 				// Open the key for writing.
-				uint hKey = Win32.OpenKey(Win32.GetBaseKey(RegistryHelper.GetBaseKeyName(registryKey.Name)),
+				IntPtr hKey = Win32.OpenKey(Win32.GetBaseKey(RegistryHelper.GetBaseKeyName(registryKey.Name)),
 						RegistryHelper.GetSubKeyName(registryKey.Name), Win32.KEY_SET_VALUE);
 
 				try
@@ -165,6 +166,9 @@ namespace ComponentSpace.RegistryToolkit
 					Win32.CloseKey(hKey);
 				}
 			}
+
+			// Close the key.
+			registryKey.Close();
 		}
 
 		private static void Import(XmlDocument xmlDocument)

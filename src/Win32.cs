@@ -21,14 +21,14 @@ namespace ComponentSpace.RegistryToolkit
 
 		#region Key access
 
-		// predefined handles
-		internal const uint HKEY_CLASSES_ROOT		= 0x80000000;
-		internal const uint HKEY_CURRENT_USER		= 0x80000001;
-		internal const uint HKEY_LOCAL_MACHINE		= 0x80000002;
-		internal const uint HKEY_USERS				= 0x80000003;
-		internal const uint HKEY_PERFORMANCE_DATA	= 0x80000004;
-		internal const uint HKEY_CURRENT_CONFIG		= 0x80000005;
-		internal const uint HKEY_DYN_DATA			= 0x80000006;
+		// predefined handles, sign-extended to the width of a pointer as an HKEY is
+		internal static readonly IntPtr HKEY_CLASSES_ROOT		= new IntPtr(unchecked((int)0x80000000));
+		internal static readonly IntPtr HKEY_CURRENT_USER		= new IntPtr(unchecked((int)0x80000001));
+		internal static readonly IntPtr HKEY_LOCAL_MACHINE		= new IntPtr(unchecked((int)0x80000002));
+		internal static readonly IntPtr HKEY_USERS				= new IntPtr(unchecked((int)0x80000003));
+		internal static readonly IntPtr HKEY_PERFORMANCE_DATA	= new IntPtr(unchecked((int)0x80000004));
+		internal static readonly IntPtr HKEY_CURRENT_CONFIG		= new IntPtr(unchecked((int)0x80000005));
+		internal static readonly IntPtr HKEY_DYN_DATA			= new IntPtr(unchecked((int)0x80000006));
 
 		/// <summary>
 		/// Passed as the options argument of RegOpenKeyEx, where zero is the only value this code
@@ -53,16 +53,16 @@ namespace ComponentSpace.RegistryToolkit
 		/// UTF-16.
 		/// </summary>
 		[DllImport("advapi32.dll", CharSet=CharSet.Auto)]
-		internal static extern int RegOpenKeyEx(uint hKey, string lpSubKey, uint ulOptions, uint samDesired, out uint phKey);
+		internal static extern int RegOpenKeyEx(IntPtr hKey, string lpSubKey, uint ulOptions, uint samDesired, out IntPtr phKey);
 
 		[DllImport("advapi32.dll", CharSet=CharSet.Auto)]
-		internal static extern int RegCloseKey(uint hKey);
+		internal static extern int RegCloseKey(IntPtr hKey);
 
 		/// <summary>
 		/// Only the full predefined root names match; abbreviations such as HKLM and any other text
 		/// throw.
 		/// </summary>
-		internal static uint GetBaseKey(string baseKeyName)
+		internal static IntPtr GetBaseKey(string baseKeyName)
 		{
 			switch(baseKeyName)
 			{
@@ -81,9 +81,9 @@ namespace ComponentSpace.RegistryToolkit
 		/// Returns the native handle, which the caller must release with CloseKey, and throws
 		/// instead of returning an error code.
 		/// </summary>
-		internal static uint OpenKey(uint hBaseKey, string subKeyName, uint accessMode)
+		internal static IntPtr OpenKey(IntPtr hBaseKey, string subKeyName, uint accessMode)
 		{
-			uint	hKey;
+			IntPtr	hKey;
 			int		result = RegOpenKeyEx(hBaseKey, subKeyName, Win32.KEY_BEST_AVAILABLE, accessMode, out hKey);
 
 			if(result != 0)
@@ -102,7 +102,7 @@ namespace ComponentSpace.RegistryToolkit
 		/// A failure to close throws, so a caller closing in a finally block can replace an
 		/// exception already in flight.
 		/// </summary>
-		internal static void CloseKey(uint hKey)
+		internal static void CloseKey(IntPtr hKey)
 		{
 			int result = RegCloseKey(hKey);
 
@@ -136,18 +136,18 @@ namespace ComponentSpace.RegistryToolkit
 		public const int REG_QWORD_LITTLE_ENDIAN	= 11;
 
 		[DllImport("advapi32.dll", CharSet=CharSet.Auto)]
-		internal static extern int RegSetValueEx(uint hKey, string lpValueName, uint Reserved, uint dwType, byte[] lpData, uint cbData);
+		internal static extern int RegSetValueEx(IntPtr hKey, string lpValueName, uint Reserved, uint dwType, byte[] lpData, uint cbData);
 
 		/// <summary>
 		/// Converts the managed value to its native byte layout first, so the type code decides how
 		/// valueData is cast.
 		/// </summary>
-		internal static void SetValueData(uint hKey, string valueName, uint valueType, object valueData)
+		internal static void SetValueData(IntPtr hKey, string valueName, uint valueType, object valueData)
 		{
 			SetValueData(hKey, valueName, valueType, ConvertValueData(valueType, valueData));
 		}
 
-		internal static void SetValueData(uint hKey, string valueName, uint valueType, byte[] valueData)
+		internal static void SetValueData(IntPtr hKey, string valueName, uint valueType, byte[] valueData)
 		{
 			// cbData is the whole array length, so a string must already carry any terminator it
 			// needs in the bytes.
@@ -164,13 +164,13 @@ namespace ComponentSpace.RegistryToolkit
 		}
 
 		[DllImport("advapi32.dll", CharSet=CharSet.Auto)]
-		internal static extern int RegQueryValueEx(uint hKey, string lpValueName, uint lpReserved, out uint lpType, byte[] lpData, ref uint lpcbData);
+		internal static extern int RegQueryValueEx(IntPtr hKey, string lpValueName, uint lpReserved, out uint lpType, byte[] lpData, ref uint lpcbData);
 
 		/// <summary>
 		/// Two-call pattern: the first call passes a null buffer to learn the size, the second
 		/// fills a buffer of that size.
 		/// </summary>
-		internal static byte[] GetValueData(uint hKey, string valueName, out uint valueType)
+		internal static byte[] GetValueData(IntPtr hKey, string valueName, out uint valueType)
 		{
 			uint	valueDataLength = 0;
 			int		result = RegQueryValueEx(hKey, valueName, 0, out valueType, null, ref valueDataLength);
@@ -219,9 +219,9 @@ namespace ComponentSpace.RegistryToolkit
 					case Win32.REG_EXPAND_SZ:
 					case Win32.REG_LINK:
 					{
-						// No terminating nul is appended, so the stored string has exactly the
-						// bytes of its characters.
-						data = Encoding.Unicode.GetBytes((string)valueData);
+						// A plain or expandable string gets the terminating nul that RegSetValueEx
+						// expects; a link keeps exactly the bytes of its characters.
+						data = Encoding.Unicode.GetBytes((string)valueData + (valueType == Win32.REG_LINK ? "" : "\0"));
 						break;
 					}
 
@@ -460,19 +460,19 @@ namespace ComponentSpace.RegistryToolkit
 		internal const uint INFINITE						= 0xFFFFFFFF;
 
 		[DllImport("advapi32.dll", CharSet=CharSet.Auto)]
-		internal static extern int RegNotifyChangeKeyValue(uint hKey, bool bWatchSubtree, uint dwNotifyFilter, uint hEvent, bool fAsynchronous);
+		internal static extern int RegNotifyChangeKeyValue(IntPtr hKey, bool bWatchSubtree, uint dwNotifyFilter, IntPtr hEvent, bool fAsynchronous);
 
 		[DllImport("kernel32.dll", CharSet=CharSet.Auto)]
-		internal static extern uint CreateEvent(uint lpEventAttributes, bool bManualReset, bool bInitialState, string lpName);
+		internal static extern IntPtr CreateEvent(IntPtr lpEventAttributes, bool bManualReset, bool bInitialState, string lpName);
 
 		[DllImport("kernel32.dll", CharSet=CharSet.Auto)]
-		internal static extern int SetEvent(uint hEvent);
+		internal static extern int SetEvent(IntPtr hEvent);
 
 		[DllImport("kernel32.dll", CharSet=CharSet.Auto)]
-		internal static extern int CloseHandle(uint hObject);
+		internal static extern int CloseHandle(IntPtr hObject);
 
 		[DllImport("kernel32.dll", CharSet=CharSet.Auto)]
-		internal static extern int WaitForSingleObject(uint hHandle, uint dwMilliseconds);
+		internal static extern int WaitForSingleObject(IntPtr hHandle, uint dwMilliseconds);
 		#endregion
 	}
 }

@@ -21,22 +21,22 @@ namespace Stubs
 		private const int	ERROR_INVALID_PARAMETER = 87;
 		private const int	ERROR_MORE_DATA = 234;
 		private const uint	KEY_SET_VALUE = 0x00000002;
-		private const uint	HKEY_CLASSES_ROOT = 0x80000000;
 
 		// The keys opened by RegOpenKeyEx, by handle.
-		private static readonly Dictionary<uint, RegistryKey>	keys = new Dictionary<uint, RegistryKey>();
-		private static uint	lastHandle = 0;
+		private static readonly Dictionary<IntPtr, RegistryKey>	keys = new Dictionary<IntPtr, RegistryKey>();
+		private static long	lastHandle = 0;
 
 		/// <summary>
-		/// A predefined handle, such as HKEY_CURRENT_USER, is the value of its RegistryHive.
+		/// A predefined handle, such as HKEY_CURRENT_USER, is the value of its RegistryHive,
+		/// sign-extended to the width of a pointer as Windows does.
 		/// </summary>
-		private static RegistryKey GetKey(uint hKey)
+		private static RegistryKey GetKey(IntPtr hKey)
 		{
 			RegistryKey	key;
 
-			if(hKey >= HKEY_CLASSES_ROOT)
+			if(hKey.ToInt64() < 0)
 			{
-				return RegistryKey.OpenBaseKey((RegistryHive)hKey, RegistryView.Default);
+				return RegistryKey.OpenBaseKey((RegistryHive)hKey.ToInt64(), RegistryView.Default);
 			}
 
 			lock(keys)
@@ -47,7 +47,7 @@ namespace Stubs
 			return key;
 		}
 
-		public static int RegOpenKeyEx(uint hKey, IntPtr lpSubKey, uint ulOptions, uint samDesired, IntPtr phKey)
+		public static int RegOpenKeyEx(IntPtr hKey, IntPtr lpSubKey, uint ulOptions, uint samDesired, IntPtr phKey)
 		{
 			RegistryKey	parentKey = GetKey(hKey);
 
@@ -66,8 +66,8 @@ namespace Stubs
 
 			lock(keys)
 			{
-				keys.Add(++lastHandle, key);
-				Marshal.WriteInt32(phKey, (int)lastHandle);
+				keys.Add(new IntPtr(++lastHandle), key);
+				Marshal.WriteIntPtr(phKey, new IntPtr(lastHandle));
 			}
 
 			return ERROR_SUCCESS;
@@ -77,7 +77,7 @@ namespace Stubs
 		/// Mono's keys of one name share their state, so closing this one would close the caller's
 		/// key too: the handle is only released.
 		/// </summary>
-		public static int RegCloseKey(uint hKey)
+		public static int RegCloseKey(IntPtr hKey)
 		{
 			lock(keys)
 			{
@@ -94,7 +94,7 @@ namespace Stubs
 		/// Gives the type and the bytes as Windows stores them. With no buffer it gives the size
 		/// alone.
 		/// </summary>
-		public static int RegQueryValueEx(uint hKey, IntPtr lpValueName, uint lpReserved, IntPtr lpType, IntPtr lpData, IntPtr lpcbData)
+		public static int RegQueryValueEx(IntPtr hKey, IntPtr lpValueName, uint lpReserved, IntPtr lpType, IntPtr lpData, IntPtr lpcbData)
 		{
 			RegistryKey	key = GetKey(hKey);
 
@@ -172,7 +172,7 @@ namespace Stubs
 		/// Turns the bytes back into a value of the matching RegistryValueKind, and refuses the
 		/// types that Mono's registry cannot hold.
 		/// </summary>
-		public static int RegSetValueEx(uint hKey, IntPtr lpValueName, uint Reserved, uint dwType, IntPtr lpData, uint cbData)
+		public static int RegSetValueEx(IntPtr hKey, IntPtr lpValueName, uint Reserved, uint dwType, IntPtr lpData, uint cbData)
 		{
 			RegistryKey	key = GetKey(hKey);
 

@@ -3,8 +3,8 @@
  * library, libadvapi32.so, for "advapi32.dll". It exports the four functions that Win32.cs
  * declares and does no registry work itself: each call goes through Mono's embedding API to the
  * method of the same name in the managed half, Advapi32Stub.dll, which lies next to this library
- * and works on Mono's own Microsoft.Win32.Registry. The Mono functions resolve from the running
- * mono process, so libmono is not linked.
+ * and works on Mono's own Microsoft.Win32.Registry. A key handle is as wide as a pointer, as an
+ * HKEY is. The Mono functions resolve from the running mono process, so libmono is not linked.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -53,28 +53,28 @@ static int Invoke(const char *methodName, int argumentCount, void **arguments)
 	return *(int32_t *)mono_object_unbox(result);
 }
 
-int RegOpenKeyEx(uint32_t hKey, const char *lpSubKey, uint32_t ulOptions, uint32_t samDesired, uint32_t *phKey)
+int RegOpenKeyEx(intptr_t hKey, const char *lpSubKey, uint32_t ulOptions, uint32_t samDesired, intptr_t *phKey)
 {
 	void	*arguments[] = { &hKey, &lpSubKey, &ulOptions, &samDesired, &phKey };
 
 	return Invoke("RegOpenKeyEx", 5, arguments);
 }
 
-int RegCloseKey(uint32_t hKey)
+int RegCloseKey(intptr_t hKey)
 {
 	void	*arguments[] = { &hKey };
 
 	return Invoke("RegCloseKey", 1, arguments);
 }
 
-int RegSetValueEx(uint32_t hKey, const char *lpValueName, uint32_t Reserved, uint32_t dwType, const uint8_t *lpData, uint32_t cbData)
+int RegSetValueEx(intptr_t hKey, const char *lpValueName, uint32_t Reserved, uint32_t dwType, const uint8_t *lpData, uint32_t cbData)
 {
 	void	*arguments[] = { &hKey, &lpValueName, &Reserved, &dwType, &lpData, &cbData };
 
 	return Invoke("RegSetValueEx", 6, arguments);
 }
 
-int RegQueryValueEx(uint32_t hKey, const char *lpValueName, uint32_t lpReserved, uint32_t *lpType, uint8_t *lpData, uint32_t *lpcbData)
+int RegQueryValueEx(intptr_t hKey, const char *lpValueName, uint32_t lpReserved, uint32_t *lpType, uint8_t *lpData, uint32_t *lpcbData)
 {
 	void	*arguments[] = { &hKey, &lpValueName, &lpReserved, &lpType, &lpData, &lpcbData };
 

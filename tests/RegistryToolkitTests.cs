@@ -84,6 +84,7 @@ namespace ComponentSpace.RegistryToolkit.Tests
 				"<value><name>qword</name><type>b</type><data>0100000000000000</data></value>" +
 				"<value><name>multi</name><type>7</type><data>61000000620000000000</data></value>" +
 				"<value><name>binary</name><type>3</type><data>000102030405060708090a0b0c0d0e0f101112131415161718191a1b1c1d</data></value>" +
+				"<value><name>indented</name><type>3</type><data>\n\t\t0a0b\n\t</data></value>" +
 				"</key><key><name>" + KeyName + @"\sub</name>" +
 				"<value><name></name><type>1</type><data>640065006600000000</data></value></key></registry>");
 
@@ -96,6 +97,7 @@ namespace ComponentSpace.RegistryToolkit.Tests
 				Assert.Equal(1L, registryKey.GetValue("qword"));
 				Assert.Equal(new string[] { "a", "b" }, registryKey.GetValue("multi"));
 				Assert.Equal(30, ((byte[])registryKey.GetValue("binary")).Length);
+				Assert.Equal(new byte[] { 10, 11 }, registryKey.GetValue("indented"));
 
 				string	text = Export(registryKey);
 
