@@ -34,10 +34,10 @@ namespace ComponentSpace.RegistryToolkit
 		/// Passed as the options argument of RegOpenKeyEx, where zero is the only value this code
 		/// uses.
 		/// </summary>
-		internal const uint KEY_BEST_AVAILABLE		= 0x00000000;
+		internal const uint REG_OPTION_RESERVED		= 0x00000000;
 
 		// access rights
-		internal const uint KEY_ALL					= 0x000F003F;
+		internal const uint KEY_ALL_ACCESS			= 0x000F003F;
 		internal const uint KEY_CREATE_LINK			= 0x00000020;
 		internal const uint KEY_CREATE_SUB_KEYS		= 0x00000004;
 		internal const uint KEY_ENUM_SUB_KEYS		= 0x00000008;
@@ -84,7 +84,7 @@ namespace ComponentSpace.RegistryToolkit
 		internal static IntPtr OpenKey(IntPtr hBaseKey, string subKeyName, uint accessMode)
 		{
 			IntPtr	hKey;
-			int		result = RegOpenKeyEx(hBaseKey, subKeyName, Win32.KEY_BEST_AVAILABLE, accessMode, out hKey);
+			int		result = RegOpenKeyEx(hBaseKey, subKeyName, Win32.REG_OPTION_RESERVED, accessMode, out hKey);
 
 			if(result != 0)
 			{
