@@ -90,7 +90,7 @@ namespace ComponentSpace.RegistryToolkit
 
 			if(valueType == Win32.REG_BINARY)
 			{
-				stringBuilder.AppendFormat("hex:", valueName);
+				stringBuilder.Append("hex:");
 			}
 			else
 			{
@@ -341,7 +341,7 @@ namespace ComponentSpace.RegistryToolkit
 				StringBuilder stringBuilder = new StringBuilder();
 
 				// This header line is what RegEdit expects at the top of a version 5 file.
-				stringBuilder.AppendFormat("Windows Registry Editor Version 5.00");
+				stringBuilder.Append("Windows Registry Editor Version 5.00");
 				stringBuilder.Append(Environment.NewLine);
 				stringBuilder.Append(Environment.NewLine);
 
